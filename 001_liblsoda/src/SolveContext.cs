@@ -4,7 +4,6 @@ using SMath.Math.Numeric;
 using SMath.Math;
 using SMath.Math.Symbolic;
 using SMath.Manager;
-using SMath.Controls;
 using System.Runtime.InteropServices;
 namespace liblsoda
 {
