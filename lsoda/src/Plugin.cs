@@ -141,12 +141,10 @@ namespace lsoda
 			try
 			{
 				var v = Assembly.GetExecutingAssembly().GetName().Version;
-				int days = v.Build;
-				int seconds = v.Revision;
 				// Build is counted as days since 1 January 2000 and Revision as seconds since
 				// midnight divided by two, so Build 100 with Revision 1800 gives 10 April 2000 at
 				// 01:00:00.
-				var buildDate = new DateTime(2000, 1, 1).AddDays(days).AddSeconds(2 * seconds);
+				var buildDate = new DateTime(2000, 1, 1).AddDays(v.Build).AddSeconds(2 * v.Revision);
 
 				LogInfo("[Plugin.Initialize()] OS: {0}", Environment.OSVersion);
 				LogInfo("[Plugin.Initialize()] .Net: {0}", Environment.Version);
@@ -163,7 +161,7 @@ namespace lsoda
                     _iFunction = asm.GetType("liblsoda.IFunction");
 
                     //	get all instances of the classes inherited from IFunction
-                    foreach (System.Type type in asm.GetTypes())
+                    foreach (Type type in asm.GetTypes())
                     {
                         // Only concrete classes are instantiated; an IFunction type without a
                         // public static Arguments field is skipped.
